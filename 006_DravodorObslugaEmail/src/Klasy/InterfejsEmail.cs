@@ -1,0 +1,5 @@
+using MailKit;
+
+namespace Dravodor.ObslugaEmail.Klasy
+{
+}

@@ -1,0 +1,26 @@
+using Dravodor.eArchiwum.Harmonogram.ZadanieKSeF.Klasy;
+using Dravodor.eArchiwum.Harmonogram.ZadanieKSeF.Model.Metody;
+using System.Threading.Tasks;
+
+namespace Dravodor.eArchiwum.Harmonogram.ZadanieKSeF
+{
+	/// <summary>
+	/// Klasa obsługująca wykonywanie zadania uruchamiającego  <para/>
+	/// 
+	/// </summary>
+	public class ZadanieKSeFPobierz : ZadanieWzor
+	{
+		/// <summary>
+		/// Runs the download synchronously on the scheduler's thread. The delay of zero only keeps
+		/// the method asynchronous and adds no wait.
+		/// </summary>
+		protected override async Task WykonajInternal()
+		{
+			var Klasa = new Ksef_Pobierz(_kontekstAplikacji);
+			Klasa.Wykonaj();
+
+			// Completes at once and exists to satisfy the async signature.
+			await Task.Delay(0).ConfigureAwait(false);
+		}
+	}
+}
