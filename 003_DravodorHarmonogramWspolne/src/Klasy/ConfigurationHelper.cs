@@ -60,8 +60,16 @@ namespace Dravodor.Harmonogram.Wspolne.Klasy
     static private void ResetConfigMechanism()
     {
       // Clears private static state of ConfigurationManager so the next read reloads the file just
-      // saved and decrypts the section. This relies on .NET Framework internal field names. If one
-      // is absent, GetField returns null and SetValue throws.
+      // saved and decrypts the section. This relies on internal field names: Mono's
+      // ConfigurationManager has only configSystem, whose cfg field caches the file, and .NET
+      // Framework has the three fields below.
+      var monoConfigSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null);
+      if (monoConfigSystem != null)
+      {
+        monoConfigSystem.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(monoConfigSystem, null);
+        return;
+      }
+
       typeof(ConfigurationManager)
           .GetField("s_initState", BindingFlags.NonPublic |
                                    BindingFlags.Static)
