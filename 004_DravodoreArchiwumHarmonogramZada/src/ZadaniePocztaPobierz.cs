@@ -1,5 +1,6 @@
 using Dravodor.eArchiwum.Harmonogram.ZadaniePocztaPobierz.Klasy;
 using Dravodor.eArchiwum.Harmonogram.ZadaniePocztaPobierz.Model.Metody;
+using Dravodor.eArchiwum.Harmonogram.ZadanieImportPlikowZKodemKreskowym.Klasy;
 using System;
 using System.Threading.Tasks;
 

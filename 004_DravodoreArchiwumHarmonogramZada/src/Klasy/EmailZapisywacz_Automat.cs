@@ -5,7 +5,6 @@ using Dravodor.eArchiwum.Zadania.Wspolne.Model.DAL;
 using Dravodor.ObslugaEmail;
 using Dravodor.ObslugaEmail.Interfejsy;
 using Dravodor.ObslugaEmail.Klasy;
-using Dravodor.ObslugaEmail.Types;
 
 namespace Dravodor.eArchiwum.Harmonogram.ZadaniePocztaPobierz.Klasy
 {

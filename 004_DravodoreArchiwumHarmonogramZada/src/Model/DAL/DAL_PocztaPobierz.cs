@@ -15,7 +15,7 @@ namespace Dravodor.eArchiwum.Harmonogram.ZadaniePocztaPobierz.Model.DAL
     /// only in how the connection is given, all funnelling into one private method that builds the
     /// parameter list.
     /// </summary>
-    class DAL_PocztaPobierz : DAL
+    class DAL_PocztaPobierz : Dravodor.eArchiwum.Zadania.Wspolne.Model.DAL.DAL
     {
         public DAL_PocztaPobierz(KontekstAplikacji kontekstAplikacji) : base(kontekstAplikacji)
         {

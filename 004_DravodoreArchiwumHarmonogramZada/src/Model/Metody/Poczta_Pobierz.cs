@@ -10,7 +10,7 @@ using Dravodor.eArchiwum.Harmonogram.ZadaniePocztaPobierz.Model.DAL;
 using Dravodor.eArchiwum.Zadania.Wspolne.Klasy;
 using Dravodor.eArchiwum.Harmonogram.ZadaniePocztaPobierz.Klasy;
 using Dravodor.eArchiwum.Harmonogram.ZadaniePocztaPobierz.Model.DAL.Dane;
-using Dravodor.ObslugaEmail;
+using Poczta = Dravodor.ObslugaEmail.Poczta;
 using Dravodor.ObslugaEmail.Klasy;
 using System.Data.SqlClient;
 using System.IO;
