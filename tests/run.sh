@@ -9,5 +9,9 @@ trap 'kill $(jobs -p) 2>/dev/null || true' EXIT
 dotnet build Dravodor.sln
 
 # --- zaślepki (stubs/) ---
+# POP3 (issue 5): dovecot-pop3d na 127.0.0.1:10110, skrzynki w /tmp/dravodor_pop3
+rm -rf /tmp/dravodor_pop3 && install -d -m 1777 /tmp/dravodor_pop3
+dovecot -F -c "$PWD/stubs/Pop3/dovecot.conf" &
+until (exec 3<>/dev/tcp/127.0.0.1/10110) 2>/dev/null; do sleep 0.2; done
 
 dotnet test tests/Dravodor.Testy.csproj --no-build "$@"
