@@ -1,4 +1,4 @@
-using Dravodor.eArchiwum.Zadania.Wspolne;
+using Dravodor.eArchiwum.Zadania;
 using System;
 using System.Data;
 using System.Data.SqlClient;
