@@ -13,5 +13,7 @@ dotnet build Dravodor.sln
 rm -rf /tmp/dravodor_pop3 && install -d -m 1777 /tmp/dravodor_pop3
 dovecot -F -c "$PWD/stubs/Pop3/dovecot.conf" &
 until (exec 3<>/dev/tcp/127.0.0.1/10110) 2>/dev/null; do sleep 0.2; done
+python3 stubs/Ksef/ksef_stub.py 18080 &
+until (exec 3<>/dev/tcp/127.0.0.1/18080) 2>/dev/null; do sleep 0.2; done
 
 dotnet test tests/Dravodor.Testy.csproj --no-build "$@"
