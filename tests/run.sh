@@ -9,6 +9,10 @@ trap 'kill $(jobs -p) 2>/dev/null || true' EXIT
 dotnet build Dravodor.sln
 
 # --- zaślepki (stubs/) ---
+# SQL Server (issue 3): TDS -> SQLite na 127.0.0.1:14333, baza od nowa ze skryptów sql/*.sql
+dotnet build stubs/SqlServer/SqlServer.csproj
+dotnet stubs/SqlServer/bin/Debug/net10.0/ZaslepkaSqlServer.dll 14333 sql/*.sql &
+until (exec 3<>/dev/tcp/127.0.0.1/14333) 2>/dev/null; do kill -0 $! || exit 1; sleep 0.2; done
 # POP3 (issue 5): dovecot-pop3d na 127.0.0.1:10110, skrzynki w /tmp/dravodor_pop3
 rm -rf /tmp/dravodor_pop3 && install -d -m 1777 /tmp/dravodor_pop3
 dovecot -F -c "$PWD/stubs/Pop3/dovecot.conf" &
