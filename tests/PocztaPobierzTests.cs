@@ -48,7 +48,7 @@ namespace Dravodor.Testy
     /// </summary>
     private static int[] Skrzynki_Ustaw(params (string login, string haslo)[] skrzynki)
     {
-      Sql("update POCZTA_SKRZYNKI set POS_CZY_AKTYWNA = 0");
+      Sql("update POCZTA_SKRZYNKI set POS_CZY_AKTYWNA = 0; delete from ZADANIA_LOG where ZLO_ID_FIRMY between 5001 and 5004");
       var idSerwera = (int)Sql("insert into POCZTA_SERWERY (PSW_NAZWA, PSW_ADRES, PSW_PORT) values ('dovecot', '127.0.0.1', 10110); select cast(scope_identity() as int)")[0][0];
       return skrzynki.Select(s => (int)Sql("insert into POCZTA_SKRZYNKI (POS_ID_POCZTA_SERWERY, POS_NAZWA, POS_LOGIN, POS_HASLO, POS_CZY_AKTYWNA) values (@p0, @p1, @p1, @p2, 1); select cast(scope_identity() as int)",
         idSerwera, s.login, s.haslo)[0][0]).ToArray();

@@ -31,7 +31,7 @@ namespace Dravodor.ObslugaEmail
 
         public static bool ExtMimePartHasFileName(this MimePart p)
         {
-            return !string.IsNullOrEmpty(p.ExtMimePartGetFileName());
+            return !string.IsNullOrEmpty(p.FileName.ExtIsNull((p.ContentType?.Name).ExtIsNull(p.ContentDisposition?.FileName)));
         }
 
 

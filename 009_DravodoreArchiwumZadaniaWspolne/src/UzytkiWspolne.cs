@@ -1,4 +1,5 @@
 using Dravodor.eArchiwum.Zadania.Wspolne.Klasy;
+using System;
 using System.IO;
 using System.Net;
 using System.Reflection;
@@ -9,11 +10,12 @@ namespace Dravodor.eArchiwum.Zadania.Wspolne
     public static class UzytkiWspolne
     {
         /// <summary>
-        /// Folder, w którym leży plik assembly.
+        /// Folder, z którego załadowano plik assembly (CodeBase, bo Location przy kopii w tle
+        /// wskazuje folder kopii).
         /// </summary>
         public static string SciezkaAssembly(Assembly assembly)
         {
-            return Path.GetDirectoryName(assembly.Location);
+            return Path.GetDirectoryName(new Uri(assembly.CodeBase).LocalPath);
         }
 
         public static string WersjaAssembly(Assembly assembly)
