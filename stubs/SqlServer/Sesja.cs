@@ -283,6 +283,9 @@ class Sesja : IDisposable
       nazwy[i] = rd.GetName(i);
       var dn = rd.GetDataTypeName(i);
       typy[i] = podp != null && i < podp.Count && podp[i] != null ? podp[i] : !BezTypu.Contains(dn) ? TypSql.Parsuj(dn, -1) : Zgadnij(wiersze.Select(w => w[i]).Where(v => v != null).ToList());
+      // SQLite podaje typ kolumny bez (precyzja, skala): skala z zapisanych wartości
+      if (typy[i].Nazwa == "decimal" && typy[i] != podp?.ElementAtOrDefault(i))
+        typy[i].Skala = wiersze.Select(w => w[i] is double d ? Math.Max(0, Math.Min(10, d.ToString("R", Inv).SkipWhile(c => c != '.').Count() - 1)) : 0).DefaultIfEmpty(0).Max();
     }
     return (nazwy, typy, wiersze);
   }
