@@ -52,7 +52,46 @@ class Przepisz
     if (l0 == "create") Create(L);
     Poziom(L, true);
     if (l0 == "insert") { Insert = true; if (!L[1].Jest("into")) L.Insert(1, new W(new Tok(R.Id, "into"))); }
+    if (l0 == "delete" && L.Count > 2 && L[1].Nazwa && L.FindIndex(2, x => x.Jest("from")) is var f && f > 0)
+    {
+      // delete a from T a join ... -> delete from T where rowid in (select a.rowid from T a join ...)
+      int k = L.FindIndex(f, x => x.T?.T == L[1].T.T);
+      var tab = k > f + 1 && L[k - 1].Nazwa ? L[k - 1] : L[1];
+      var pod = new List<W> { Id("select"), L[1], new(new Tok(R.Op, ".")), Id("rowid") };
+      pod.AddRange(L.Skip(f));
+      L = new List<W> { Id("delete"), Id("from"), tab, Id("where"), Id("rowid"), Id("in"), new(pod) };
+    }
     if (l0 == "delete" && !L[1].Jest("from")) L.Insert(1, new W(new Tok(R.Id, "from")));
+    if (l0 == "update" && L.FindIndex(x => x.Jest("from")) is var z && z > 0)
+    {
+      // update a set ... from T a join B b on w1 where w2 -> update T as a set ... from B b where (w1) and (w2)
+      int k = z + 1, kon = L.FindIndex(z, x => x.Jest("where"));
+      if (kon < 0) kon = L.Count;
+      var cel = new List<W> { L[k] };
+      if (k + 1 < kon && L[k + 1].Jest("as")) k++;
+      if (k + 1 < kon && L[k + 1].Nazwa) { cel.Add(Id("as")); cel.Add(L[++k]); }
+      if (cel[^1].T.T.Equals(L[1].T?.T, StringComparison.OrdinalIgnoreCase))
+      {
+        var reszta = L.GetRange(k + 1, kon - k - 1);
+        var war = new List<W>();
+        if (reszta.Count > 0 && reszta[0].Op(",")) reszta.RemoveAt(0);
+        else if (reszta.Count > 0)
+        {
+          reszta.RemoveRange(0, reszta.FindIndex(x => x.Jest("join")) + 1);
+          int on = reszta.FindIndex(x => x.Jest("on")), nast = reszta.FindIndex(on, x => x.Jest("join") || x.Jest("inner") || x.Jest("left") || x.Op(","));
+          if (nast < 0) nast = reszta.Count;
+          war = reszta.GetRange(on + 1, nast - on - 1); reszta.RemoveRange(on, nast - on);
+        }
+        var gdzie = L.Skip(kon + 1).ToList();
+        var nowa = new List<W> { L[0] }; nowa.AddRange(cel); nowa.AddRange(L.GetRange(2, z - 2));
+        if (reszta.Count > 0) { nowa.Add(Id("from")); nowa.AddRange(reszta); }
+        if (war.Count + gdzie.Count > 0) nowa.Add(Id("where"));
+        if (war.Count > 0) nowa.Add(new W(war));
+        if (war.Count > 0 && gdzie.Count > 0) nowa.Add(Id("and"));
+        if (gdzie.Count > 0) nowa.Add(new W(gdzie));
+        L = nowa;
+      }
+    }
     if (l0 == "update")
     {
       int s = L.FindIndex(x => x.Jest("set"));
