@@ -1,5 +1,12 @@
-// Zaślepka Microsoft SQL Server (do testów): przepisuje jedną instrukcję T-SQL na SQL dla SQLite
-// (nazwy dbo., [x], #tymczasowe, insert bez into, alias = wyrażenie, top, cast/convert, xml.value, + dla tekstów, create table).
+// Zaślepka Microsoft SQL Server (do testów): przepisuje jedną instrukcję T-SQL na SQL dla SQLite.
+// Obsługiwane: nazwy dbo.X, baza.dbo.X, [X]; #tymczasowe (temp) i ##globalne; N'...'; insert T bez into;
+// select alias = wyrażenie; select ... into #t; top n / top (n); cast/try_cast, convert/try_convert (ze stylem),
+// cast(x as xml).value('/A[1]/B[1]', typ), @x.value(...); + dla liczb, tekstów i dat; isnull, nullif ('' jako
+// 1900-01-01 dla dat), len, left, right, substring, charindex, replicate, space, datediff/dateadd/datepart/datename,
+// year/month/day, getdate, getutcdate, sysdatetime, newid, scope_identity, @@rowcount, @@identity, @@trancount,
+// error_message() itd., object_id('X'), object_id('tempdb..##X'), ident_current; podpowiedzi with (nolock);
+// update T set a.x = ..., update a set ... from T a join B b on ..., delete T where, delete a from T a join ...;
+// create table (identity, (max), clustered, default getdate(), collate), create index, alter table add, truncate table.
 namespace ZaslepkaSqlServer;
 
 class W
@@ -115,7 +122,7 @@ class Przepisz
       if (x.R == R.Var)
       {
         var n = x.T.StartsWith("@@") ? "@__" + x.T[2..] : x.T;
-        if (ses.ZmiennaTabelowa(n)) { w.Add(new Tok(R.QId, n)); continue; }
+        if (ses.ZmiennaTabelowa(n)) { w.Add(new Tok(R.QId, "#" + n)); continue; }
         Zmienne.Add(n); w.Add(new Tok(R.Var, n)); continue;
       }
       if (x.Jest("current_timestamp")) { w.AddRange(Leksyk.Tokenizuj("getdate()")); continue; }

@@ -73,6 +73,7 @@ class Sesja : IDisposable
     r = new Ramka();
     try { Wykonaj(new Parser(Leksyk.Tokenizuj(sql)).Wsad()); Wy.Done(0xFD, 0, 0); }
     catch (Exception e) { Wy.Blad(Blad(e), r.Proc); Wy.Done(0xFD, 2, 0); }
+    finally { Sprzatnij(r); }
   }
 
   /// <summary>RPC: procedura wg nazwy (albo sp_executesql) z parametrami; odsyła status i parametry wyjściowe.</summary>

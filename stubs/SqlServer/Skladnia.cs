@@ -1,5 +1,7 @@
-// Zaślepka Microsoft SQL Server (do testów): podział tekstu T-SQL na tokeny i instrukcje
-// (declare, set, if/else, while, begin/end, try/catch, exec, return, raiserror, throw, print, transakcje, create procedure).
+// Zaślepka Microsoft SQL Server (do testów): podział tekstu T-SQL na tokeny i instrukcje: declare (też @t table),
+// set @x = / += , select @x = ..., if/else, while/break/continue, begin/end, begin try/catch, exec proc @p = w, @o output,
+// exec @r = proc, exec (@sql), sp_executesql, return, raiserror (z %s/%d), throw, print, begin tran/commit/rollback,
+// set nocount on, create/alter procedure z parametrami (domyślne, output), drop procedure [if exists]; wsady dzieli GO.
 using System.Text;
 
 namespace ZaslepkaSqlServer;
