@@ -110,6 +110,8 @@ def metadane(f):
 
 
 class Obsluga(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # połączenia keep-alive, jak u klienta HttpClient
+
     def odpowiedz(self, kod, tresc=None, typ="application/json"):
         dane = b"" if tresc is None else tresc if isinstance(tresc, bytes) else json.dumps(tresc, ensure_ascii=False).encode()
         self.send_response(kod)
