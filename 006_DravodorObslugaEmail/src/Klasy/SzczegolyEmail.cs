@@ -131,6 +131,7 @@ namespace Dravodor.ObslugaEmail.Klasy
         {
             AdresDo = new List<EmailAdres>();
             AdresDw = new List<EmailAdres>();
+            AdresUdw = new List<EmailAdres>();
             AdresOd = new List<EmailAdres>();
             Zalaczniki = new List<EmailZalacznik>();
             Priorytet = 3;
