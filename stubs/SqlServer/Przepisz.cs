@@ -58,6 +58,14 @@ class Przepisz
     }
     if (l0 == "create") Create(L);
     Poziom(L, true);
+    if (L.FindIndex(x => x.Jest("output")) is var o && o > 0 && l0 is "insert" or "update" or "delete")
+    {
+      // output inserted.x, deleted.y -> returning x, y
+      int e = L.FindIndex(o, x => x.Jest("values") || x.Jest("select") || x.Jest("from") || x.Jest("where") || x.Jest("default"));
+      if (e < 0) e = L.Count;
+      var kol = L.GetRange(o + 1, e - o - 1).Where((x, k) => !(x.Jest("inserted") || x.Jest("deleted")) && !(x.Op(".") && k > 0)).ToList();
+      L.RemoveRange(o, e - o); L.Add(Id("returning")); L.AddRange(kol);
+    }
     if (l0 == "insert") { Insert = true; if (!L[1].Jest("into")) L.Insert(1, new W(new Tok(R.Id, "into"))); }
     if (l0 == "delete" && L.Count > 2 && L[1].Nazwa && L.FindIndex(2, x => x.Jest("from")) is var f && f > 0)
     {
@@ -235,6 +243,7 @@ class Przepisz
       pozycje.Add(biez);
       foreach (var p in pozycje)
         if (p.Count > 2 && p[0].Nazwa && p[1].Op("=")) { var n = p[0]; p.RemoveRange(0, 2); p.Add(Id("as")); p.Add(n); }
+        else if (p.Count > 1 && p[^1].Nazwa && !p[^2].Op(".") && !p[^2].Jest("as")) p.Insert(p.Count - 1, Id("as"));
       var nowe = new List<W>();
       foreach (var p in pozycje) { if (nowe.Count > 0) nowe.Add(Przec); nowe.AddRange(p); }
       L.RemoveRange(k, e - k); L.InsertRange(k, nowe);

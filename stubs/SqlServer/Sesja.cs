@@ -154,8 +154,8 @@ class Sesja : IDisposable
         }
       case ISelectZm s:
         {
-          var t = new List<Tok> { new(R.Id, "select") };
-          foreach (var (_, w) in s.L) { if (t.Count > 1) t.Add(new Tok(R.Op, ",")); t.AddRange(w); }
+          var t = new List<Tok> { new(R.Id, "select") }; t.AddRange(s.Top);
+          foreach (var (_, w) in s.L) { if (t.Count > 1 + s.Top.Count) t.Add(new Tok(R.Op, ",")); t.AddRange(w); }
           t.AddRange(s.Reszta);
           var (_, _, wiersze) = Zapytanie(t);
           foreach (var w in wiersze) for (int i = 0; i < s.L.Count; i++) { var z = Zmienna(s.L[i].Zm); z.W = z.Typ.Konwertuj(w[i]); }
@@ -400,6 +400,8 @@ class Sesja : IDisposable
   /// <summary>Wywołuje procedurę w nowym zakresie; zwraca status i wartości parametrów wyjściowych.</summary>
   public (int, Dictionary<string, Zmienna>) Wywolaj(string nazwa, List<ArgW> arg)
   {
+    nazwa = nazwa.Replace("[", "").Replace("]", "");
+    nazwa = nazwa[(nazwa.LastIndexOf('.') + 1)..];
     var nowa = new Ramka { Proc = nazwa };
     var wyjscia = new List<string>();
     IBlok cialo;

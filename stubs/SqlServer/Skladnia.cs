@@ -89,7 +89,7 @@ class IIf : Instr { public List<Tok> War; public Instr Tak, Nie; }
 class IWhile : Instr { public List<Tok> War; public Instr Cialo; }
 class IDeclare : Instr { public List<(string Nazwa, string Typ, List<Tok> Wart, List<Tok> Tabela)> L = new(); }
 class ISet : Instr { public string Zm, Op; public List<Tok> W; }
-class ISelectZm : Instr { public List<(string Zm, List<Tok> W)> L = new(); public List<Tok> Reszta; }
+class ISelectZm : Instr { public List<(string Zm, List<Tok> W)> L = new(); public List<Tok> Top, Reszta; }
 class IExec : Instr { public string Wynik, Proc; public List<Tok> Dynamiczny; public List<Arg> Arg = new(); }
 class Arg { public string Nazwa; public List<Tok> W; public bool Wyj; }
 class IReturn : Instr { public List<Tok> W; }
@@ -260,9 +260,10 @@ class Parser
           var o = new ISetOpcja { Opcja = Biez.L }; DoKonca(); o.Wl = t[i - 1].Jest("on"); return o;
         }
       case "select":
-        if (i + 2 < t.Count && t[i + 1].R == R.Var && (t[i + 2].Op("=") || t[i + 2].R == R.Op && t[i + 2].T.Length == 2 && t[i + 2].T[1] == '='))
+        int top = Jest("top", 1) ? (t[i + 2].Op("(") ? t.FindIndex(i, x => x.Op(")")) - i : 2) : 0;
+        if (i + top + 2 < t.Count && t[i + top + 1].R == R.Var && (t[i + top + 2].Op("=") || t[i + top + 2].R == R.Op && t[i + top + 2].T.Length == 2 && t[i + top + 2].T[1] == '='))
         {
-          i++; var s = new ISelectZm();
+          var s = new ISelectZm { Top = t.GetRange(i + 1, top) }; i += top + 1;
           while (true)
           {
             var zm = Biez.T; i++; var op = Biez.T; i++;
