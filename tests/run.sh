@@ -19,5 +19,9 @@ dovecot -F -c "$PWD/stubs/Pop3/dovecot.conf" &
 until (exec 3<>/dev/tcp/127.0.0.1/10110) 2>/dev/null; do sleep 0.2; done
 python3 stubs/Ksef/ksef_stub.py 18080 &
 until (exec 3<>/dev/tcp/127.0.0.1/18080) 2>/dev/null; do sleep 0.2; done
+# SMTP (issue 8): aiosmtpd na 127.0.0.1:10025, login faktury / haslo-smtp, wiadomości jako .eml w /tmp/dravodor_smtp
+rm -rf /tmp/dravodor_smtp
+/usr/bin/python3 stubs/Smtp/serwer.py 10025 /tmp/dravodor_smtp faktury haslo-smtp &
+until (exec 3<>/dev/tcp/127.0.0.1/10025) 2>/dev/null; do kill -0 $! || exit 1; sleep 0.2; done
 
 dotnet test tests/Dravodor.Testy.csproj --no-build "$@"
