@@ -27,7 +27,7 @@ namespace Dravodor.eArchiwum.Zadania.Wspolne
         /// <summary>
         /// Plik konfiguracji zadania: [nazwa assembly].xml obok pliku assembly.
         /// </summary>
-        public static string SciezkaPlikuKonfig(Assembly assembly)
+        private static string SciezkaPlikuKonfig(Assembly assembly)
         {
             return Path.Combine(SciezkaAssembly(assembly), assembly.GetName().Name + ".xml");
         }
