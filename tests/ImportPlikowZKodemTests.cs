@@ -49,7 +49,7 @@ namespace Dravodor.Testy
     /// </summary>
     private static async Task<List<string>> Uruchom(string folder)
     {
-      var plikKonfig = UzytkiWspolne.SciezkaPlikuKonfig(typeof(ZadanieImportPlikowZKodemKreskowym).Assembly);
+      var plikKonfig = Path.Combine(UzytkiWspolne.SciezkaAssembly(typeof(ZadanieImportPlikowZKodemKreskowym).Assembly), "ZadanieImportPlikowZKodemKreskowym.xml");
       var oryginal = File.ReadAllText(plikKonfig);
       File.WriteAllText(plikKonfig, oryginal.Replace("C:\\eArchiwum\\Import", folder));
       try
