@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Dravodor.eArchiwum.Harmonogram.ZadaniePocztaPobierz;
 using Dravodor.Harmonogram.Interfejsy;
+using Dravodor.Harmonogram.Wspolne.Klasy;
 using Xunit;
 using PP = Dravodor.Harmonogram.Interfejsy.StaleInterfejsow.ParametryPolaczenia;
 
@@ -167,6 +168,32 @@ namespace Dravodor.Testy
 
       Assert.Empty(Sql("select 1 from POCZTA where POC_ID_POCZTA_SKRZYNKI = @p0", id));
       Assert.Equal(1, NaSerwerze(login));
+    }
+
+    [Fact]
+    public async Task Harmonogram_WyzwalaczZadania_PobieraPoczte()
+    {
+      var login = "poczta_" + _znacznik;
+      var idSkrzynki = Skrzynki_Ustaw((login, "haslo"))[0];
+      Doreczenie(login, Wiadomosc("Harmonogram " + _znacznik, $"5.{_znacznik}@nadawca.pl"));
+      var id = HarmonogramTests.DodajWyzwalacz("PocztaPobierz", 5004, HarmonogramTests.KonfiguracjaZa(5), null);
+      var parametry = HarmonogramTests.Polaczenie();
+      // Kopie w tle (xunit) kładą zestawy osobno, więc zadań szukamy w folderze testów.
+      parametry.SciezkiWyszukiwaniaZadan = AppDomain.CurrentDomain.BaseDirectory;
+      var harmonogram = new Harmonogram.Harmonogram(parametry, false);
+      try
+      {
+        await harmonogram.Start();
+        Assert.Equal(Stale.Wyzwalacze.Statusy.OK, HarmonogramTests.CzekajNaWynik(5004, id).HWZ_STATUS);
+      }
+      finally
+      {
+        await harmonogram.Stop();
+        HarmonogramTests.UsunWyzwalacz(id);
+      }
+
+      Assert.Single(Sql("select 1 from POCZTA where POC_ID_POCZTA_SKRZYNKI = @p0", idSkrzynki));
+      Assert.Equal(new[] { "I Uruchomione", "I Zakończone" }, LogBazy(5004).Select(l => string.Join(" ", l)));
     }
   }
 }
