@@ -6,7 +6,7 @@ cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
 trap 'kill $(jobs -p) 2>/dev/null || true' EXIT
 
-dotnet build Dravodor.sln
+dotnet build Dravodor.slnx
 
 # --- zaślepki (stubs/) ---
 # SQL Server (issue 3): TDS -> SQLite na 127.0.0.1:14333, baza od nowa ze skryptów sql/*.sql

@@ -53,7 +53,7 @@ namespace Dravodor.eArchiwum.Ksef2
 			Nip = nip ?? (string)u["KFI_NIP"];
 			_token = token ?? (string)u[tryb == TrybKsef.Pobieranie ? "KFI_TOKEN_POBIERANIE" : "KFI_TOKEN_WYSYLANIE"];
 			DataPobrania = (DateTime)u["KFI_DATA_POBRANIA"];
-			KodSystemowyFormularza = string.IsNullOrEmpty(kodSystemowyFormularza) ? "FA (3)" : kodSystemowyFormularza;
+			KodSystemowyFormularza = string.IsNullOrEmpty(kodSystemowyFormularza) ? (string)u["KFI_KOD_FORMULARZA"] : kodSystemowyFormularza;
 
 			_http = new HttpClient(new HttpClientHandler { Proxy = proxy, UseProxy = proxy != null });
 			_http.BaseAddress = new Uri((adresApi ?? (string)u["KFI_ADRES_API"]).TrimEnd('/') + "/");
