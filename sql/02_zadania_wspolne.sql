@@ -41,6 +41,8 @@ CREATE TABLE S_FORMATOW_PLIKOW (
 );
 GO
 
+-- użytkownik zadań (LoginZadania w plikach konfiguracji zadań)
+INSERT INTO UZYTKOWNICY (UZY_LOGIN) VALUES ('harmonogram');
 INSERT INTO KONFIG (KON_NAZWA, KON_WARTOSC) VALUES ('SeparatorList', ';');
 INSERT INTO KONFIG (KON_NAZWA, KON_WARTOSC) VALUES ('NieokreslonyFormatPliku', 'NIEOKRESLONY');
 INSERT INTO S_FORMATOW_PLIKOW (ID_S_FORMATOW_PLIKOW, NAZWA, OPIS, ROZSZERZENIA) VALUES ('NIEOKRESLONY', 'Nieokreślony', 'Format nierozpoznany', '');
