@@ -1,9 +1,14 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Encodings;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.X509;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -15,8 +20,8 @@ namespace Dravodor.eArchiwum.Ksef2
 {
 	/// <summary>
 	/// Część wspólna pobierania i wysyłki KSeF 2.0 dla jednej firmy: ustawienia KSeF firmy z bazy
-	/// (procedury składowane), uwierzytelnienie tokenem KSeF i wywołania API (JSON).
-	/// Szyfrowanie (RSA-OAEP tokena i klucza, AES-256 faktur) nie jest zrobione: treści idą w Base64.
+	/// (procedury składowane), uwierzytelnienie tokenem KSeF, szyfrowanie kluczem publicznym KSeF
+	/// i wywołania API (JSON).
 	/// </summary>
 	public class WspolneKsef2
 	{
@@ -120,13 +125,27 @@ namespace Dravodor.eArchiwum.Ksef2
 		}
 
 		/// <summary>
+		/// Szyfruje dane RSA-OAEP (SHA-256, MGF1 z SHA-256) kluczem z certyfikatu KSeF o danym użyciu
+		/// (KsefTokenEncryption albo SymmetricKeyEncryption). RSA w Mono nie ma OAEP z SHA-256, stąd BouncyCastle.
+		/// </summary>
+		internal async Task<byte[]> SzyfrujKluczemPublicznymAsync(string uzycie, byte[] dane, CancellationToken ct)
+		{
+			var certyfikaty = JArray.Parse(await WywolajAsync(HttpMethod.Get, "security/public-key-certificates", null, null, ct).ConfigureAwait(false));
+			var certyfikat = certyfikaty.First(c => c["usage"].Any(u => (string)u == uzycie));
+			var rsa = new OaepEncoding(new RsaEngine(), new Sha256Digest(), new Sha256Digest(), null);
+			rsa.Init(true, new X509CertificateParser().ReadCertificate(Convert.FromBase64String((string)certyfikat["certificate"])).GetPublicKey());
+			return rsa.ProcessBlock(dane, 0, dane.Length);
+		}
+
+		/// <summary>
 		/// Uwierzytelnienie tokenem KSeF w kontekście NIP firmy: challenge, token|timestamp, czekanie
 		/// na status 200 i odebranie tokena dostępowego (accessToken).
 		/// </summary>
 		internal async Task<string> UwierzytelnijAsync(CancellationToken ct)
 		{
 			var wyzwanie = await WywolajJsonAsync(HttpMethod.Post, "auth/challenge", null, null, ct).ConfigureAwait(false);
-			var tokenZCzasem = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{_token}|{(long)wyzwanie["timestampMs"]}"));
+			var tokenZCzasem = Convert.ToBase64String(await SzyfrujKluczemPublicznymAsync("KsefTokenEncryption",
+				Encoding.UTF8.GetBytes($"{_token}|{(long)wyzwanie["timestampMs"]}"), ct).ConfigureAwait(false));
 			var start = await WywolajJsonAsync(HttpMethod.Post, "auth/ksef-token", new
 			{
 				challenge = (string)wyzwanie["challenge"],

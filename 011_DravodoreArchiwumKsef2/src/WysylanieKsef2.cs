@@ -33,27 +33,39 @@ namespace Dravodor.eArchiwum.Ksef2
 			}
 
 			var token = await _wspolne.UwierzytelnijAsync(ct).ConfigureAwait(false);
+			// Losowy klucz AES-256 i IV sesji (CBC, dopełnienie PKCS#7); klucz idzie do KSeF zaszyfrowany jego kluczem publicznym.
+			using var aes = Aes.Create();
 			var sesja = (string)(await _wspolne.WywolajJsonAsync(HttpMethod.Post, "sessions/online", new
 			{
-				formCode = new { systemCode = _wspolne.KodSystemowyFormularza, schemaVersion = "1-0E", value = "FA" }
+				formCode = new { systemCode = _wspolne.KodSystemowyFormularza, schemaVersion = "1-0E", value = "FA" },
+				encryption = new
+				{
+					encryptedSymmetricKey = Convert.ToBase64String(await _wspolne.SzyfrujKluczemPublicznymAsync("SymmetricKeyEncryption", aes.Key, ct).ConfigureAwait(false)),
+					initializationVector = Convert.ToBase64String(aes.IV)
+				}
 			}, token, ct).ConfigureAwait(false))["referenceNumber"];
 			_wspolne.Procedura("KSEF_SESJA_DODAJ", "@ID_FIRMY", _wspolne.IdFirmy, "@NR_REF", sesja);
 
 			foreach (var f in faktury)
 			{
 				var bajty = Encoding.UTF8.GetBytes((string)f["KFA_XML"]);
-				string skrot;
+				byte[] zaszyfrowane;
+				using (var szyfrator = aes.CreateEncryptor())
+					zaszyfrowane = szyfrator.TransformFinalBlock(bajty, 0, bajty.Length);
+				string skrot, skrotZaszyfrowanej;
 				using (var sha = SHA256.Create())
+				{
 					skrot = Convert.ToBase64String(sha.ComputeHash(bajty));
+					skrotZaszyfrowanej = Convert.ToBase64String(sha.ComputeHash(zaszyfrowane));
+				}
 
-				// Bez szyfrowania AES treść "zaszyfrowana" jest tą samą treścią.
 				var odp = await _wspolne.WywolajJsonAsync(HttpMethod.Post, $"sessions/online/{sesja}/invoices", new
 				{
 					invoiceHash = skrot,
 					invoiceSize = bajty.Length,
-					encryptedInvoiceHash = skrot,
-					encryptedInvoiceSize = bajty.Length,
-					encryptedInvoiceContent = Convert.ToBase64String(bajty)
+					encryptedInvoiceHash = skrotZaszyfrowanej,
+					encryptedInvoiceSize = zaszyfrowane.Length,
+					encryptedInvoiceContent = Convert.ToBase64String(zaszyfrowane)
 				}, token, ct).ConfigureAwait(false);
 				_wspolne.Procedura("KSEF_FAKTURA_WYSLANA", "@ID_FAKTURY", f["KFA_ID"], "@NR_REF_SESJI", sesja, "@NR_REF", (string)odp["referenceNumber"]);
 			}

@@ -6,14 +6,22 @@ API KSeF 2.0 (/api/v2/...): uwierzytelnienie tokenem KSeF (auth/challenge, auth/
 auth/{nr}, auth/token/redeem), sesję interaktywną (sessions/online, .../invoices, .../close), stan
 sesji i jej faktur, UPO sesji, metadane faktur (invoices/query/metadata) i fakturę po numerze KSeF.
 Trzyma w pamięci to, co dostaje, i z tego odpowiada (numery referencyjne, statusy, numery KSeF, UPO).
-Pomija: szyfrowanie (token i faktury przychodzą w Base64 bez RSA-OAEP/AES), sprawdzanie tokenów KSeF
-(każdy niepusty token uwierzytelnia w kontekście podanego NIP), podpisy XAdES (także UPO), walidację
-XSD, uprawnienia inne niż kontekst NIP, tokeny kontynuacji, odświeżanie tokenów i limity.
-Uruchomienie: python3 ksef_stub.py PORT
+Szyfruje jak KSeF: przy starcie robi własne pary kluczy RSA z certyfikatami z podpisem własnym (po jednej
+na użycie, security/public-key-certificates), odszyfrowuje token (RSA-OAEP z SHA-256), klucz AES sesji
+i faktury (AES-256-CBC, PKCS#7) i sprawdza ich rozmiary i skróty SHA-256.
+Pomija: sprawdzanie tokenów KSeF (każdy niepusty token uwierzytelnia w kontekście podanego NIP), podpisy
+XAdES (także UPO), walidację XSD, uprawnienia inne niż kontekst NIP, tokeny kontynuacji, odświeżanie
+tokenów i limity.
+Uruchomienie (python3-cryptography z Debiana): /usr/bin/python3 ksef_stub.py PORT
 """
 import base64, hashlib, json, re, secrets, sys, threading
 import xml.etree.ElementTree as ET
-from datetime import datetime, timezone
+from datetime import datetime, timedelta, timezone
+from cryptography import x509
+from cryptography.x509.oid import NameOID
+from cryptography.hazmat.primitives import hashes, serialization, padding as dopelnienie
+from cryptography.hazmat.primitives.asymmetric import rsa, padding
+from cryptography.hazmat.primitives.ciphers import Cipher, algorithms, modes
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlparse, parse_qs
 
@@ -38,6 +46,42 @@ def nr_ref(typ):
     return f"{teraz():%Y%m%d}-{typ}-{secrets.token_hex(5).upper()}-{secrets.token_hex(5).upper()}-{secrets.token_hex(1).upper()}"
 
 
+def certyfikat(uzycie):
+    """Para kluczy RSA i certyfikat z podpisem własnym, opisany jak w security/public-key-certificates."""
+    klucz, nazwa, od = rsa.generate_private_key(public_exponent=65537, key_size=2048), \
+        x509.Name([x509.NameAttribute(NameOID.COMMON_NAME, f"Zaslepka KSeF {uzycie}")]), teraz()
+    cert = x509.CertificateBuilder().subject_name(nazwa).issuer_name(nazwa).public_key(klucz.public_key()) \
+        .serial_number(x509.random_serial_number()).not_valid_before(od).not_valid_after(od + timedelta(days=365)) \
+        .sign(klucz, hashes.SHA256())
+    return klucz, {"certificate": base64.b64encode(cert.public_bytes(serialization.Encoding.DER)).decode(),
+                   "validFrom": iso(od), "validTo": iso(od + timedelta(days=365)), "usage": [uzycie]}
+
+
+klucze = {u: certyfikat(u) for u in ("KsefTokenEncryption", "SymmetricKeyEncryption")}
+
+
+def odszyfruj_rsa(uzycie, tekst):
+    oaep = padding.OAEP(mgf=padding.MGF1(hashes.SHA256()), algorithm=hashes.SHA256(), label=None)
+    return klucze[uzycie][0].decrypt(base64.b64decode(tekst), oaep)
+
+
+def skrot(dane):
+    return base64.b64encode(hashlib.sha256(dane).digest()).decode()
+
+
+def odszyfruj_fakture(sesja, dane):
+    """Faktura odszyfrowana kluczem AES sesji albo None, gdy się nie da albo rozmiary lub skróty się nie zgadzają."""
+    try:
+        szyfrogram = base64.b64decode(dane["encryptedInvoiceContent"])
+        aes, bez_dopelnienia = Cipher(algorithms.AES(sesja["klucz"]), modes.CBC(sesja["iv"])).decryptor(), dopelnienie.PKCS7(128).unpadder()
+        xml = bez_dopelnienia.update(aes.update(szyfrogram) + aes.finalize()) + bez_dopelnienia.finalize()
+    except (KeyError, ValueError, TypeError):
+        return None
+    zgodne = (dane.get("encryptedInvoiceSize"), dane.get("encryptedInvoiceHash"), dane.get("invoiceSize"), dane.get("invoiceHash")) \
+        == (len(szyfrogram), skrot(szyfrogram), len(xml), skrot(xml))
+    return xml if zgodne else None
+
+
 def pole(el, *sciezka):
     """Tekst elementu pod ścieżką nazw lokalnych (bez przestrzeni nazw) albo None."""
     for nazwa in sciezka:
@@ -45,11 +89,9 @@ def pole(el, *sciezka):
     return el.text.strip() if el is not None and el.text else None
 
 
-def przetworz(sesja, nip, dane):
-    """Weryfikuje fakturę jak KSeF (skrót, kontekst sprzedawcy, wymagane pola) i nadaje numer KSeF."""
-    xml = base64.b64decode(dane["encryptedInvoiceContent"])
-    skrot = base64.b64encode(hashlib.sha256(xml).digest()).decode()
-    f = {"ordinalNumber": len(sesja["faktury"]) + 1, "referenceNumber": nr_ref("EE"), "invoiceHash": skrot,
+def przetworz(sesja, nip, xml):
+    """Weryfikuje odszyfrowaną fakturę jak KSeF (kontekst sprzedawcy, wymagane pola) i nadaje numer KSeF."""
+    f = {"ordinalNumber": len(sesja["faktury"]) + 1, "referenceNumber": nr_ref("EE"), "invoiceHash": skrot(xml),
          "invoicingDate": iso(teraz()), "xml": xml}
     try:
         korzen = ET.fromstring(xml)
@@ -57,9 +99,7 @@ def przetworz(sesja, nip, dane):
         korzen = None
     sprzedawca = pole(korzen, "Podmiot1", "DaneIdentyfikacyjne", "NIP")
     f["invoiceNumber"], data = pole(korzen, "Fa", "P_2"), pole(korzen, "Fa", "P_1")
-    if skrot != dane.get("invoiceHash"):
-        f["status"] = {"code": 430, "description": "Błąd weryfikacji pliku faktury"}
-    elif korzen is None or not (sprzedawca and f["invoiceNumber"] and data):
+    if korzen is None or not (sprzedawca and f["invoiceNumber"] and data):
         f["status"] = {"code": 450, "description": "Błąd weryfikacji semantyki dokumentu faktury"}
     elif sprzedawca != nip:
         f["status"] = {"code": 410, "description": "Nieprawidłowy zakres uprawnień"}
@@ -144,9 +184,13 @@ class Obsluga(BaseHTTPRequestHandler):
             ms = wyzwania.pop(dane.get("challenge"), None)
             if ms is None:
                 return self.blad(400, "Nieznany lub wykorzystany challenge.")
-            token, _, znacznik = base64.b64decode(dane.get("encryptedToken") or "").decode().rpartition("|")
-            nr, tymczasowy = nr_ref("AU"), secrets.token_urlsafe(24)
-            ok = bool(token) and znacznik == str(ms)
+            try:
+                token, _, znacznik = odszyfruj_rsa("KsefTokenEncryption", dane.get("encryptedToken")).decode().rpartition("|")
+            except (ValueError, TypeError):
+                return self.blad(400, "Nie można odszyfrować tokenu KSeF.")
+            if znacznik != str(ms):
+                return self.blad(400, "Znacznik czasu w tokenie KSeF nie jest znacznikiem czasu challenge.")
+            nr, tymczasowy, ok = nr_ref("AU"), secrets.token_urlsafe(24), bool(token)
             operacje[nr] = {"token": tymczasowy, "nip": dane["contextIdentifier"]["value"], "ok": ok, "odebrany": False}
             return self.odpowiedz(202, {"referenceNumber": nr, "authenticationToken": {"token": tymczasowy, "validUntil": iso(teraz())}})
         m = re.fullmatch(r"/api/v2/auth/([\w-]+)", sciezka)
@@ -162,14 +206,23 @@ class Obsluga(BaseHTTPRequestHandler):
             dostep[token] = op["nip"]
             return self.odpowiedz(200, {"accessToken": {"token": token, "validUntil": iso(teraz())},
                                         "refreshToken": {"token": secrets.token_urlsafe(32), "validUntil": iso(teraz())}})
+        if (metoda, sciezka) == ("GET", "/api/v2/security/public-key-certificates"):
+            return self.odpowiedz(200, [c for _, c in klucze.values()])
 
         nip = dostep.get(self.token())
         if nip is None:
             return self.odpowiedz(401)
         if (metoda, sciezka) == ("POST", "/api/v2/sessions/online"):
+            try:
+                klucz = odszyfruj_rsa("SymmetricKeyEncryption", dane["encryption"]["encryptedSymmetricKey"])
+                iv = base64.b64decode(dane["encryption"]["initializationVector"])
+            except (KeyError, ValueError, TypeError):
+                klucz = iv = b""
+            if (len(klucz), len(iv)) != (32, 16):
+                return self.blad(400, "Brak szyfrowania sesji albo błędny klucz AES-256 lub wektor IV.")
             nr = nr_ref("SO")
             sesje[nr] = {"nip": nip, "otwarta": True, "faktury": [], "formCode": dane.get("formCode") or {},
-                         "validUntil": iso(teraz()), "upo": nr_ref("EU")}
+                         "validUntil": iso(teraz()), "upo": nr_ref("EU"), "klucz": klucz, "iv": iv}
             return self.odpowiedz(201, {"referenceNumber": nr, "validUntil": sesje[nr]["validUntil"]})
         m = re.fullmatch(r"/api/v2/sessions(?:/online)?/([\w-]+)(/.*)?", sciezka)
         if m:
@@ -180,7 +233,10 @@ class Obsluga(BaseHTTPRequestHandler):
             if (metoda, reszta) == ("POST", "/invoices"):
                 if not s["otwarta"]:
                     return self.blad(400, "Sesja jest zamknięta.")
-                return self.odpowiedz(202, {"referenceNumber": przetworz(s, nip, dane)["referenceNumber"]})
+                xml = odszyfruj_fakture(s, dane)
+                if xml is None:
+                    return self.blad(400, "Nie można odszyfrować faktury albo jej rozmiary lub skróty się nie zgadzają.")
+                return self.odpowiedz(202, {"referenceNumber": przetworz(s, nip, xml)["referenceNumber"]})
             if (metoda, reszta) == ("POST", "/close"):
                 s["otwarta"] = False
                 return self.odpowiedz(204)
