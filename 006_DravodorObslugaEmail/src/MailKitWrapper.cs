@@ -127,7 +127,8 @@ namespace Dravodor.ObslugaEmail
                 DodajOdbiorcow(email.To, wiadomosc.AdresDo, "TO", protectedEmailInformation);
                 DodajOdbiorcow(email.Cc, wiadomosc.AdresDw, "CC", protectedEmailInformation);
                 DodajOdbiorcow(email.Bcc, wiadomosc.AdresUdw, "BCC", protectedEmailInformation);
-                DodajOdbiorcow(email.ReplyTo, new() { wiadomosc.AdresOdpowiedzDo }, "ReplyTo", protectedEmailInformation);
+                if (wiadomosc.AdresOdpowiedzDo != null)
+                    DodajOdbiorcow(email.ReplyTo, new() { wiadomosc.AdresOdpowiedzDo }, "ReplyTo", protectedEmailInformation);
 
                 var bodyBuilder = new BodyBuilder();
                 bodyBuilder.HtmlBody = wiadomosc.TrescHtml;

@@ -25,7 +25,7 @@ namespace Dravodor.ObslugaEmail.Klasy
                 {
                     var podzielone = tresc.Replace(",", ";").Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                     if (podzielone.Length > 1) return ZwrocListe(podzielone);
-                    lista.Add(new EmailAdres { Nazwa = tresc, Adres = tresc });
+                    lista.Add(new EmailAdres { Nazwa = tresc.Trim(), Adres = tresc.Trim() });
                 }
             }
             return lista;
