@@ -5,10 +5,14 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.Text;
 using System.Threading.Tasks;
 using Dravodor.eArchiwum.Harmonogram.ZadaniePocztaPobierz;
 using Dravodor.Harmonogram.Interfejsy;
+using Dravodor.ObslugaEmail;
+using Dravodor.ObslugaEmail.Interfejsy;
+using Dravodor.ObslugaEmail.Klasy;
 using Dravodor.Harmonogram.Wspolne.Klasy;
 using Xunit;
 using PP = Dravodor.Harmonogram.Interfejsy.StaleInterfejsow.ParametryPolaczenia;
@@ -149,6 +153,25 @@ namespace Dravodor.Testy
       var log = LogBazy(5002);
       Assert.Equal(2, log.Count(l => (string)l[0] == "B" && ((string)l[1]).Contains("Uwierzytelnianie")));
       Assert.Equal(2, log.Count(l => (string)l[1] == "Zakończone"));
+    }
+
+    [Fact]
+    public void Biblioteka_BezZapisywaczaIBezLoggera_BezSsl3()
+    {
+      var login = "poczta_" + _znacznik;
+      Doreczenie(login, Wiadomosc("Bez " + _znacznik, $"6.{_znacznik}@nadawca.pl"));
+      var konfig = new EmailKonfiguracja { Pop_Serwer = "127.0.0.1", Pop_Port = 10110, Pop_Login = login, Pop_Haslo = "haslo" };
+      var log = new List<string>();
+
+      Poczta.PobierzPoczte(konfig, null, new EmailLogger(log.Add));
+      Assert.Contains("Nie zapisano e-maila nr: 1", log);
+      Assert.Equal(1, NaSerwerze(login));
+      Assert.Equal((SecurityProtocolType)0, ServicePointManager.SecurityProtocol & SecurityProtocolType.Ssl3);
+
+      var tematy = new List<string>();
+      Poczta.PobierzPoczte(konfig, new EmailZapisywacz((IEmailZapisywacz z, EmailWiadomosc w, out bool usun, out bool przerwij) => { tematy.Add(w.Temat); usun = true; przerwij = false; }, (z, m, d, t) => false, null) { CzyZapisywac = true }, null);
+      Assert.Equal(new[] { "Bez " + _znacznik }, tematy);
+      Assert.Equal(0, NaSerwerze(login));
     }
 
     [Fact]

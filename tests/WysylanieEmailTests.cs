@@ -74,7 +74,7 @@ namespace Dravodor.Testy
       pierwsza.AdresUdw = EmailAdres.ZwrocListe("archiwum@firma-testowa.pl");
       pierwsza.Zalaczniki.Add(new EmailZalacznik { Nazwa = "FV_1_2026.pdf", Tresc = pdf, MediaType = "application", MediaSubType = "pdf" });
       var w1 = new Wiadomosc { Nazwa = "FV/1/2026", Tresc = pierwsza };
-      var w2 = new Wiadomosc { Nazwa = "FV/2/2026", Tresc = new EmailWiadomosc { Temat = "B " + znacznik, TrescTekst = "y", AdresDo = EmailAdres.ZwrocListe("piotr@klient.pl; ewa@klient.pl") } };
+      var w2 = new Wiadomosc { Nazwa = "FV/2/2026", Tresc = new EmailWiadomosc { Temat = "B " + znacznik, TrescTekst = "y", AdresDo = EmailAdres.ZwrocListe("piotr@klient.pl; ewa@klient.pl", "jan@klient.pl") } };
 
       Wyslij("haslo-smtp", w1, w2);
 
@@ -101,7 +101,7 @@ namespace Dravodor.Testy
         Assert.Equal(pdf, ms.ToArray());
       }
 
-      Assert.Equal("piotr@klient.pl, ewa@klient.pl", odebrane[1].Koperta);
+      Assert.Equal("piotr@klient.pl, ewa@klient.pl, jan@klient.pl", odebrane[1].Koperta);
       Assert.Equal("B " + znacznik, odebrane[1].Email.Subject);
       Assert.Empty(odebrane[1].Email.ReplyTo);
       Assert.Empty(odebrane[1].Email.Attachments);

@@ -156,48 +156,48 @@ namespace Dravodor.ObslugaEmail
 
                 foreach (var odb in odbiorcy)
                 {
-                    target.Add(new MailboxAddress(odb.Adres, odb.Adres));
+                    target.Add(new MailboxAddress(odb.Nazwa, odb.Adres));
                 }
             }
         }
 
         public static void PobierzZapiszIUsunEmaile(IEmailKonfiguracja _emailConfiguration, IEmailZapisywacz? zapisywacz, IEmailLogger? logger)
         {
-            System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12 | System.Net.SecurityProtocolType.Ssl3;
+            System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
 
             string etap = "Początek";
             try
             {
-                using (var client = new Pop3Client(logger))
+                using (var client = logger != null ? new Pop3Client(logger) : new Pop3Client())
                 {
                     etap = "Łączenie z serwerem";
-                    logger.Loguj(etap);
+                    logger?.Loguj(etap);
                     client.ServerCertificateValidationCallback += ((object s, X509Certificate c, X509Chain h, SslPolicyErrors e) =>
                     {
-                        logger.Loguj(string.Format("Walidacja certyfikatu: błędy: {0}", e));
+                        logger?.Loguj(string.Format("Walidacja certyfikatu: błędy: {0}", e));
                         return e == SslPolicyErrors.None;
                     });
                     client.CheckCertificateRevocation = false;
-                    client.SslProtocols = System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Default;
+                    client.SslProtocols = System.Security.Authentication.SslProtocols.Tls12;
 
                     client.Connect(_emailConfiguration.Pop_Serwer, _emailConfiguration.Pop_Port, SecureSocketOptions.Auto);
 
                     etap = "Uwierzytelnianie";
-                    logger.Loguj(etap);
+                    logger?.Loguj(etap);
                     client.AuthenticationMechanisms.Remove("XOAUTH2");
                     client.Authenticate(_emailConfiguration.Pop_Login, _emailConfiguration.Pop_Haslo);
-                    logger.LogujZawsze(string.Format("Liczba e-maili: {0}", client.Count));
+                    logger?.LogujZawsze(string.Format("Liczba e-maili: {0}", client.Count));
 
                     for (int i = 0; i < client.Count; i++)
                     {
                         etap = string.Format("Pobieranie e-maila nr: {0}", i + 1);
-                        logger.Loguj(etap);
+                        logger?.Loguj(etap);
                         try
                         {
                             var message = client.GetMessage(i);
 
                             etap = string.Format("Sprawdzanie e-maila nr: {0} (msgId: {1}) czy był już pobrany", i + 1, message.MessageId);
-                            logger.Loguj(etap);
+                            logger?.Loguj(etap);
                             EmailWiadomosc emailWiadomosc = new EmailWiadomosc
                             {
                                 MessageID = message.MessageId,
@@ -210,7 +210,7 @@ namespace Dravodor.ObslugaEmail
                                 Naglowek_Do = message.Headers[HeaderId.To],
                                 Naglowek_DW = message.Headers[HeaderId.Cc]
                             };
-                            if (zapisywacz.SprawdzCzyJuzPobrany(emailWiadomosc.MessageID, emailWiadomosc.DataWiadomosci, emailWiadomosc.Temat))
+                            if (zapisywacz?.SprawdzCzyJuzPobrany(emailWiadomosc.MessageID, emailWiadomosc.DataWiadomosci, emailWiadomosc.Temat) == true)
                             {
                                 continue;
                             }
@@ -218,13 +218,13 @@ namespace Dravodor.ObslugaEmail
                             {
                                 throw new Exception("Testowy błąd - błąd przy odbiorze e-maila");
                             }
-                            emailWiadomosc.AdresDo.AddRange(message.To.Select(x => ZwrocMailboxAddress(x)).Select(x => new EmailAdres { Adres = x.Address, Nazwa = x.Name }));
-                            emailWiadomosc.AdresDw.AddRange(message.Cc.Select(x => ZwrocMailboxAddress(x)).Select(x => new EmailAdres { Adres = x.Address, Nazwa = x.Name }));
-                            emailWiadomosc.AdresOd.AddRange(message.From.Select(x => ZwrocMailboxAddress(x)).Select(x => new EmailAdres { Adres = x.Address, Nazwa = x.Name }));
+                            emailWiadomosc.AdresDo.AddRange(message.To.Mailboxes.Select(x => ZwrocMailboxAddress(x)).Select(x => new EmailAdres { Adres = x.Address, Nazwa = x.Name }));
+                            emailWiadomosc.AdresDw.AddRange(message.Cc.Mailboxes.Select(x => ZwrocMailboxAddress(x)).Select(x => new EmailAdres { Adres = x.Address, Nazwa = x.Name }));
+                            emailWiadomosc.AdresOd.AddRange(message.From.Mailboxes.Select(x => ZwrocMailboxAddress(x)).Select(x => new EmailAdres { Adres = x.Address, Nazwa = x.Name }));
                             emailWiadomosc.CalyEmail = message.ExtMimeMessageDoByteArray();
 
                             etap = string.Format("Odczyt załączników e-maila nr: {0}", i + 1);
-                            logger.Loguj(etap);
+                            logger?.Loguj(etap);
                             foreach (var attachment in message.BodyParts)
                             {
                                 if (attachment is MimePart)
@@ -249,7 +249,7 @@ namespace Dravodor.ObslugaEmail
                             }
 
                             int licznik_zalacznikow = emailWiadomosc.Zalaczniki.Count();
-                            logger.Loguj(string.Format("Liczba załączników: {0}", licznik_zalacznikow));
+                            logger?.Loguj(string.Format("Liczba załączników: {0}", licznik_zalacznikow));
 
 
                             if (zapisywacz != null && zapisywacz.CzyZapisywac)
@@ -261,31 +261,31 @@ namespace Dravodor.ObslugaEmail
                                 }
                                 else
                                 {
-                                    logger.Loguj(string.Format("Nie usunięto e-maila nr: {0}", i + 1));
+                                    logger?.Loguj(string.Format("Nie usunięto e-maila nr: {0}", i + 1));
                                 }
                                 if (czyPrzerwac)
                                 {
-                                    logger.LogujZawsze(string.Format("Pobieranie przerwane przy e-mailu nr: {0}", i + 1));
+                                    logger?.LogujZawsze(string.Format("Pobieranie przerwane przy e-mailu nr: {0}", i + 1));
                                     break;
                                 }
                             }
                             else
                             {
-                                logger.Loguj(string.Format("Nie zapisano e-maila nr: {0}", i + 1));
+                                logger?.Loguj(string.Format("Nie zapisano e-maila nr: {0}", i + 1));
                             }
                         }
                         catch (Exception ex)
                         {
-                            logger.LogujZawsze("Pobieranie emaila: błąd na etapie '" + etap + "'. " + ex.ExtZwrocWyjatki());
-                            zapisywacz.ZapiszBladDoBazy("Pobieranie emaila: błąd na etapie '" + etap + "'. " + ex.ExtZwrocWyjatki());
+                            logger?.LogujZawsze("Pobieranie emaila: błąd na etapie '" + etap + "'. " + ex.ExtZwrocWyjatki());
+                            zapisywacz?.ZapiszBladDoBazy("Pobieranie emaila: błąd na etapie '" + etap + "'. " + ex.ExtZwrocWyjatki());
                         }
                     }
 
                     etap = "Rozłączanie";
-                    logger.Loguj(etap);
+                    logger?.Loguj(etap);
                     client.Disconnect(true);
 
-                    logger.Loguj("Koniec pobierania e-maili");
+                    logger?.Loguj("Koniec pobierania e-maili");
                 }
             }
             catch (Exception ex)

@@ -24,7 +24,7 @@ namespace Dravodor.ObslugaEmail.Klasy
                 if (!tresc.ExtIsNullOrWhitespace())
                 {
                     var podzielone = tresc.Replace(",", ";").Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (podzielone.Length > 1) return ZwrocListe(podzielone);
+                    if (podzielone.Length > 1) { lista.AddRange(ZwrocListe(podzielone)); continue; }
                     lista.Add(new EmailAdres { Nazwa = tresc.Trim(), Adres = tresc.Trim() });
                 }
             }
