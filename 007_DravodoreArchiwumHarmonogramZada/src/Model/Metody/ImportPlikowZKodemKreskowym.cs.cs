@@ -58,22 +58,28 @@ namespace Dravodor.eArchiwum.Harmonogram.ZadanieImportPlikowZKodemKreskowym.Mode
                         try
                         {
                             var bajty = File.ReadAllBytes(pelnaSciezkaPliku);
-                            // The obsluzony and czyPrzerwacPetleZWykonywaniem outputs are not
-                            // acted on; any call that returns without throwing counts as success.
+                            // A file the handler did not take stays in the folder for the next run;
+                            // czyPrzerwacPetleZWykonywaniem ends the loop after this file.
                             obslugaPlikow.ObsluzPlik(nazwaPliku, bajty, out var obsluzony, out var czyPrzerwacPetleZWykonywaniem);
 
-                            _LogPlik.Loguj($"OK {log}");
+                            if (obsluzony)
+                            {
+                                _LogPlik.Loguj($"OK {log}");
 
-                            try
-                            {
-                                // A failed delete is only logged, so the file stays and will be
-                                // imported again on the next run.
-                                File.Delete(pelnaSciezkaPliku);
+                                try
+                                {
+                                    // A failed delete is only logged, so the file stays and will be
+                                    // imported again on the next run.
+                                    File.Delete(pelnaSciezkaPliku);
+                                }
+                                catch (Exception ex)
+                                {
+                                    _LogPlik.Loguj($"Błąd podczas usuwania pliku {pelnaSciezkaPliku}: {ex}");
+                                }
                             }
-                            catch (Exception ex)
-                            {
-                                _LogPlik.Loguj($"Błąd podczas usuwania pliku {pelnaSciezkaPliku}: {ex}");
-                            }
+
+                            if (czyPrzerwacPetleZWykonywaniem)
+                                break;
                         }
                         catch (Exception ex)
                         {
