@@ -43,11 +43,12 @@ namespace Dravodor.eArchiwum.Harmonogram.ZadanieKSeF.Model.Metody
 
 					// Task.Run keeps the async download off the caller's context, so the blocking
 					// Wait below cannot deadlock on it.
-					var task = Task.Run(async () => await pobieranie.PobierzPaczkeKsef2AutomatycznieAsync(System.Threading.CancellationToken.None).ConfigureAwait(false));
-					// Wait returns false after 4 h (4·60·60·1000 = 14 400 000 ms) without stopping
-					// the task. Failures arrive wrapped in AggregateException and are logged one
-					// by one.
-					try { task.Wait(4 * 60 * 60 * 1000); } //max 4 godziny
+					// After 4 h (4·60·60·1000 = 14 400 000 ms) the token cancels the download, so Wait
+					// returns only when the task has ended. Failures, the cancellation too, arrive
+					// wrapped in AggregateException and are logged one by one.
+					using var cts = new System.Threading.CancellationTokenSource(4 * 60 * 60 * 1000); //max 4 godziny
+					var task = Task.Run(async () => await pobieranie.PobierzPaczkeKsef2AutomatycznieAsync(cts.Token).ConfigureAwait(false));
+					try { task.Wait(); }
 					catch (AggregateException aex) { aex.Handle(ex => { _LogPlik.LogujBlad(ex, ""); _LogBaza.LogujBlad(metoda, ex); return true; }); }
 					catch (Exception ex) { _LogPlik.LogujBlad(ex, ""); _LogBaza.LogujBlad(metoda, ex); }
 

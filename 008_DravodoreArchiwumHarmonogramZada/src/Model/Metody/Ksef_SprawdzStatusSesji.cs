@@ -38,14 +38,13 @@ namespace Dravodor.eArchiwum.Harmonogram.ZadanieKSeF.Model.Metody
 					// Uses the sending mode, since session status belongs to the sending side.
 					var wspolneKsef2 = new WspolneKsef2(WspolneKsef2.TrybKsef.Wysylanie, _kontekstAplikacji.Konfig.IdFirmy.Value, null, null, null, "", Proxy, Logger, UtworzConnection);
 
-					var cts = new CancellationTokenSource();
+					using var cts = new CancellationTokenSource(5 * 60 * 60 * 1000); //max 5 godzin
 
 					var wysylanie = new WysylanieKsef2(wspolneKsef2);
 					try
 					{
-						// Blocks for at most 5 h (18 000 000 ms). Cancel is never called on the
-						// token, so after the limit the work keeps running in the background.
-						Task.Run(async () => await wysylanie.Automat_SprawdzIZapiszStatusSesjiIEwentualnieUpoAsync(cts.Token).ConfigureAwait(false)).Wait(5 * 60 * 60 * 1000); //max 5 godzin
+						// Blocks until the task ends; the token cancels it after 5 h (18 000 000 ms).
+						Task.Run(async () => await wysylanie.Automat_SprawdzIZapiszStatusSesjiIEwentualnieUpoAsync(cts.Token).ConfigureAwait(false)).Wait();
 					}
 					catch (AggregateException aex) { aex.Handle(ex => { _LogPlik.LogujBlad(ex, ""); _LogBaza.LogujBlad(metoda, ex); return true; }); }
 					catch (Exception ex) { _LogPlik.LogujBlad(ex, ""); _LogBaza.LogujBlad(metoda, ex); }

@@ -36,14 +36,14 @@ namespace Dravodor.eArchiwum.Harmonogram.ZadanieKSeF.Model.Metody
 
 					var wspolneKsef2 = new WspolneKsef2(WspolneKsef2.TrybKsef.Wysylanie, _kontekstAplikacji.Konfig.IdFirmy.Value, null, null, null, "", Proxy, Logger, UtworzConnection);
 
-					var cts = new CancellationTokenSource();
+					using var cts = new CancellationTokenSource(5 * 60 * 60 * 1000); //max 5 godzin
 
 					var wysylanie = new WysylanieKsef2(wspolneKsef2);
 					try
 					{
-						// Task.Run avoids deadlocking on a captured context while Wait blocks for
-						// up to 5 h. The token is never cancelled.
-						Task.Run(async () => await wysylanie.WyslijKsef2AutomatycznieAsync(cts.Token).ConfigureAwait(false)).Wait(5 * 60 * 60 * 1000); //max 5 godzin
+						// Task.Run avoids deadlocking on a captured context while Wait blocks until
+						// the task ends; the token cancels it after 5 h.
+						Task.Run(async () => await wysylanie.WyslijKsef2AutomatycznieAsync(cts.Token).ConfigureAwait(false)).Wait();
 					}
 					catch (AggregateException aex) { aex.Handle(ex => { _LogPlik.LogujBlad(ex, ""); _LogBaza.LogujBlad(metoda, ex); return true; }); }
 					catch (Exception ex) { _LogPlik.LogujBlad(ex, ""); _LogBaza.LogujBlad(metoda, ex); }
