@@ -71,7 +71,7 @@ namespace Dravodor.Testy
       var pdf = Encoding.ASCII.GetBytes("%PDF-1.4 faktura FV/1/2026");
       var pierwsza = Email("A " + znacznik, "jan@klient.pl;anna@klient.pl");
       pierwsza.AdresDw = EmailAdres.ZwrocListe("ksiegowosc@klient.pl");
-      pierwsza.AdresUdw = EmailAdres.ZwrocListe("archiwum@firma-testowa.pl");
+      pierwsza.AdresUdw.AddRange(EmailAdres.ZwrocListe("archiwum@firma-testowa.pl"));
       pierwsza.Zalaczniki.Add(new EmailZalacznik { Nazwa = "FV_1_2026.pdf", Tresc = pdf, MediaType = "application", MediaSubType = "pdf" });
       var w1 = new Wiadomosc { Nazwa = "FV/1/2026", Tresc = pierwsza };
       var w2 = new Wiadomosc { Nazwa = "FV/2/2026", Tresc = new EmailWiadomosc { Temat = "B " + znacznik, TrescTekst = "y", AdresDo = EmailAdres.ZwrocListe("piotr@klient.pl; ewa@klient.pl", "jan@klient.pl") } };
