@@ -9,5 +9,5 @@ dotnet build stubs/SqlServer/SqlServer.csproj
 setsid dotnet stubs/SqlServer/bin/Debug/net10.0/ZaslepkaSqlServer.dll 14333 sql/*.sql > /tmp/ZaslepkaSqlServer.log 2>&1 &
 echo $! > /tmp/ZaslepkaSqlServer.pid
 until (exec 3<>/dev/tcp/127.0.0.1/14333) 2>/dev/null; do kill -0 $! || exit 1; sleep 0.2; done
-cd 005_DravodorHarmonogram/bin/Debug/net48
+cd Dravodor.Harmonogram/bin/Debug/net48
 MONO_IOMAP=all mono-service -l:/tmp/Dravodor.Harmonogram.lock -d:. Dravodor.Harmonogram.exe

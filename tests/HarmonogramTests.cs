@@ -182,7 +182,7 @@ namespace Dravodor.Testy
     [Fact]
     public void Usluga_MonoService_PiszeLogIUruchamiaWyzwalacz()
     {
-      var folderUslugi = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../005_DravodorHarmonogram/bin/Debug/net48"));
+      var folderUslugi = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../Dravodor.Harmonogram/bin/Debug/net48"));
       var plikBlokady = Path.Combine(Path.GetTempPath(), "Dravodor.Harmonogram.test.lock");
       var log = Path.Combine(folderUslugi, "_Logi", DateTime.Now.ToString("yyyy-MM-dd") + "_Harmonogram.log");
       var folder = NowyFolder();

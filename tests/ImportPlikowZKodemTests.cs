@@ -17,7 +17,7 @@ using PP = Dravodor.Harmonogram.Interfejsy.StaleInterfejsow.ParametryPolaczenia;
 namespace Dravodor.Testy
 {
   /// <summary>
-  /// Zadanie ZadanieImportPlikowZKodemKreskowym (część 007 z 010) na zaślepce SQL Server. Firma 601.
+  /// Zadanie ZadanieImportPlikowZKodemKreskowym na zaślepce SQL Server. Firma 601.
   /// </summary>
   public class ImportPlikowZKodemTests
   {

@@ -11,7 +11,7 @@ using PP = Dravodor.Harmonogram.Interfejsy.StaleInterfejsow.ParametryPolaczenia;
 namespace Dravodor.Testy
 {
   /// <summary>
-  /// Zadania KSeF (część 008) na zaślepkach: API KSeF (stubs/Ksef, port 18080) i SQL Server. Firmy 701-704.
+  /// Zadania KSeF na zaślepkach: API KSeF (stubs/Ksef, port 18080) i SQL Server. Firmy 701-704.
   /// </summary>
   public class KsefTests
   {

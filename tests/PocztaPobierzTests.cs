@@ -20,7 +20,7 @@ using PP = Dravodor.Harmonogram.Interfejsy.StaleInterfejsow.ParametryPolaczenia;
 namespace Dravodor.Testy
 {
   /// <summary>
-  /// Zadanie ZadaniePocztaPobierz (część 004) na zaślepkach: POP3 (dovecot, stubs/Pop3, port 10110) i SQL Server.
+  /// Zadanie ZadaniePocztaPobierz na zaślepkach: POP3 (dovecot, stubs/Pop3, port 10110) i SQL Server.
   /// Firmy 5001-5004; każdy test ma własne skrzynki (login z unikalnym znacznikiem).
   /// </summary>
   public class PocztaPobierzTests
