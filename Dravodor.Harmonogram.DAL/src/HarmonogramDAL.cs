@@ -140,8 +140,6 @@ namespace Dravodor.Harmonogram.DAL
                     throw new Exception("Nie podano hasła do bazy danych");
             }
 
-            string cAppName = "Harmonogram";
-
             // Without integrated security, the user and password checked above are required. With
             // it, they are blanked so only Windows credentials are used.
             var builder = new SqlConnectionStringBuilder();
@@ -152,7 +150,7 @@ namespace Dravodor.Harmonogram.DAL
             builder.Password = parametry.IntegratedSecurity.ExtIsBoolTrue() ? "" : parametry.Haslo;
             // The application name lets the scheduler's sessions be told apart on the server, for
             // example in program_name of sys.dm_exec_sessions.
-            builder.ApplicationName = cAppName;
+            builder.ApplicationName = "Harmonogram";
             builder.TrustServerCertificate = parametry.TrustServerCertificate.ExtIsBoolTrue();
             // MARS lets a reader stay open on this single connection while other commands run on
             // it.
@@ -303,7 +301,7 @@ namespace Dravodor.Harmonogram.DAL
         /// </summary>
         private string __ExecuteToString(string sql, bool czyProcedura, SqlParameter[] parametry, SqlConnection con, SqlTransaction trans)
         {
-            string wystap = "";
+            string wynik = "";
             bool mConOpened = (con.State == ConnectionState.Closed);
             try
             {
@@ -337,11 +335,11 @@ namespace Dravodor.Harmonogram.DAL
                             {
                                 sb.Append(dr.GetString(0));
                             }
-                            wystap = sb.ToString();
+                            wynik = sb.ToString();
                         }
                         else
                         {
-                            wystap = null;
+                            wynik = null;
                         }
                     }
                 }
@@ -351,7 +349,7 @@ namespace Dravodor.Harmonogram.DAL
                 if (mConOpened)
                     con.Close();
             }
-            return wystap;
+            return wynik;
         }
 
         /// <summary>
@@ -359,7 +357,7 @@ namespace Dravodor.Harmonogram.DAL
         /// </summary>
         private byte[] __ExecuteToByteArray(string sql, bool czyProcedura, SqlParameter[] parametry, SqlConnection con, SqlTransaction trans)
         {
-            byte[] wystap = null;
+            byte[] wynik = null;
             bool mConOpened = (con.State == ConnectionState.Closed);
             try
             {
@@ -391,12 +389,12 @@ namespace Dravodor.Harmonogram.DAL
                             // When several rows come back, the last row's value is returned.
                             while (dr.Read())
                             {
-                                wystap = (byte[])dr[0];
+                                wynik = (byte[])dr[0];
                             }
                         }
                         else
                         {
-                            wystap = null;
+                            wynik = null;
                         }
                     }
                 }
@@ -406,7 +404,7 @@ namespace Dravodor.Harmonogram.DAL
                 if (mConOpened)
                     con.Close();
             }
-            return wystap;
+            return wynik;
         }
 
 
