@@ -23,13 +23,13 @@ namespace Dravodor.ObslugaEmail
         {
             try
             {
-                var ioe = new System.Collections.Generic.List<string>();
+                var komunikaty = new System.Collections.Generic.List<string>();
                 while (ex != null)
                 {
-                    ioe.Add(ex.Message);
+                    komunikaty.Add(ex.Message);
                     ex = ex.InnerException;
                 }
-                return ioe.Aggregate((x, y) => x + separator + y);
+                return komunikaty.Aggregate((x, y) => x + separator + y);
             }
             catch (Exception ex_wewn)
             {
@@ -134,9 +134,9 @@ namespace Dravodor.ObslugaEmail
                 bodyBuilder.HtmlBody = wiadomosc.TrescHtml;
                 bodyBuilder.TextBody = wiadomosc.TrescTekst;
 
-                foreach (var ww in wiadomosc.Zalaczniki)
+                foreach (var zalacznik in wiadomosc.Zalaczniki)
                 {
-                    bodyBuilder.Attachments.Add(ww.Nazwa, ww.Tresc, new ContentType(ww.MediaType, ww.MediaSubType));
+                    bodyBuilder.Attachments.Add(zalacznik.Nazwa, zalacznik.Tresc, new ContentType(zalacznik.MediaType, zalacznik.MediaSubType));
                 }
 
                 email.Body = bodyBuilder.ToMessageBody();
@@ -161,7 +161,7 @@ namespace Dravodor.ObslugaEmail
             }
         }
 
-        public static void PobierzZapiszIUsunEmaile(IEmailKonfiguracja _emailConfiguration, IEmailZapisywacz? zapisywacz, IEmailLogger? logger)
+        public static void PobierzZapiszIUsunEmaile(IEmailKonfiguracja konfig, IEmailZapisywacz? zapisywacz, IEmailLogger? logger)
         {
             System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
 
@@ -180,12 +180,12 @@ namespace Dravodor.ObslugaEmail
                     client.CheckCertificateRevocation = false;
                     client.SslProtocols = System.Security.Authentication.SslProtocols.Tls12;
 
-                    client.Connect(_emailConfiguration.Pop_Serwer, _emailConfiguration.Pop_Port, SecureSocketOptions.Auto);
+                    client.Connect(konfig.Pop_Serwer, konfig.Pop_Port, SecureSocketOptions.Auto);
 
                     etap = "Uwierzytelnianie";
                     logger?.Loguj(etap);
                     client.AuthenticationMechanisms.Remove("XOAUTH2");
-                    client.Authenticate(_emailConfiguration.Pop_Login, _emailConfiguration.Pop_Haslo);
+                    client.Authenticate(konfig.Pop_Login, konfig.Pop_Haslo);
                     logger?.LogujZawsze(string.Format("Liczba e-maili: {0}", client.Count));
 
                     for (int i = 0; i < client.Count; i++)
@@ -227,12 +227,11 @@ namespace Dravodor.ObslugaEmail
                             logger?.Loguj(etap);
                             foreach (var attachment in message.BodyParts)
                             {
-                                if (attachment is MimePart)
+                                if (attachment is MimePart mp)
                                 {
-                                    var mp = (MimePart)attachment;
                                     if (mp.IsAttachment || (mp.Content != null && mp.ExtMimePartHasFileName()))
                                     {
-                                        if (mp.ContentDisposition?.Disposition.ExtIsNull("")!= "inline".ToLower() || string.Equals(Path.GetExtension(mp.ExtMimePartGetFileName()), ".pdf", StringComparison.OrdinalIgnoreCase))
+                                        if (mp.ContentDisposition?.Disposition.ExtIsNull("")!= "inline" || string.Equals(Path.GetExtension(mp.ExtMimePartGetFileName()), ".pdf", StringComparison.OrdinalIgnoreCase))
                                         {
                                             emailWiadomosc.Zalaczniki.Add(new EmailZalacznik
                                             {
@@ -248,8 +247,7 @@ namespace Dravodor.ObslugaEmail
                                 }
                             }
 
-                            int licznik_zalacznikow = emailWiadomosc.Zalaczniki.Count();
-                            logger?.Loguj(string.Format("Liczba załączników: {0}", licznik_zalacznikow));
+                            logger?.Loguj(string.Format("Liczba załączników: {0}", emailWiadomosc.Zalaczniki.Count()));
 
 
                             if (zapisywacz != null && zapisywacz.CzyZapisywac)

@@ -173,13 +173,13 @@ namespace Dravodor.ObslugaEmail.Klasy
         public delegate void ZapiszBladDoBazyDelegate(IEmailZapisywacz zapisywacz, string komunikat);
 
         private ZapiszEmailDelegate? _zapiszEmail;
-        private SprawdzCzyJuzPobranyDelegate? _sprawdzczyJuzPobrany;
+        private SprawdzCzyJuzPobranyDelegate? _sprawdzCzyJuzPobrany;
         private ZapiszBladDoBazyDelegate? _zapiszBladDoBazy;
 
         public EmailZapisywacz(ZapiszEmailDelegate zapiszEmail, SprawdzCzyJuzPobranyDelegate sprawdzCzyJuzPobrany, ZapiszBladDoBazyDelegate? zapiszBladDoBazy)
         {
             _zapiszEmail = zapiszEmail;
-            _sprawdzczyJuzPobrany = sprawdzCzyJuzPobrany;
+            _sprawdzCzyJuzPobrany = sprawdzCzyJuzPobrany;
             _zapiszBladDoBazy = zapiszBladDoBazy;
         }
 
@@ -194,7 +194,7 @@ namespace Dravodor.ObslugaEmail.Klasy
 
         public bool SprawdzCzyJuzPobrany(string? messageId, DateTime? dataWiadomosci, string? temat)
         {
-            return _sprawdzczyJuzPobrany?.Invoke(this, messageId, dataWiadomosci, temat) ?? false;
+            return _sprawdzCzyJuzPobrany?.Invoke(this, messageId, dataWiadomosci, temat) ?? false;
         }
 
         public void ZapiszBladDoBazy(string komunikat)
