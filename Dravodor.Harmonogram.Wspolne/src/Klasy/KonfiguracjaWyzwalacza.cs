@@ -349,7 +349,7 @@ namespace Dravodor.Harmonogram.Wspolne.Klasy
           // The weekday list goes into the last field. Its description is written here because
           // that field adds none.
           result.Append('?');
-          sbOpis?.Append(CzyWszyskieDniTygodnia() ? ", codziennie" : $", wybrane dni tygodnia ({OpisDniTygodnia()})");
+          sbOpis?.Append(CzyWszystkieDniTygodnia() ? ", codziennie" : $", wybrane dni tygodnia ({OpisDniTygodnia()})");
           break;
         default:
           result.Append('*');
@@ -523,7 +523,7 @@ namespace Dravodor.Harmonogram.Wspolne.Klasy
 
       return result;
     }
-    private bool CzyWszyskieDniTygodnia() => this.DT_PN && this.DT_WT && this.DT_SR && this.DT_CZ && this.DT_PT && this.DT_SO && this.DT_ND;
+    private bool CzyWszystkieDniTygodnia() => this.DT_PN && this.DT_WT && this.DT_SR && this.DT_CZ && this.DT_PT && this.DT_SO && this.DT_ND;
     private string OpisDniTygodnia()
     {
       // Monday comes first in the description, while the expression numbers from Sunday.

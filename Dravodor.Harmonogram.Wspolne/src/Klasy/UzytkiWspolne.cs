@@ -16,8 +16,7 @@ namespace Dravodor.Harmonogram.Wspolne.Klasy
       var typZadania = await ZnajdzTypZadaniaWgNazwyAsync(nazwaKlasyZadania, logujAction, sciezkiWyszukiwaniaZadan);
       // Throws if the type has no public parameterless constructor, or if it does not implement
       // IHarmonogramZadanie.
-      var zadanie = (Harmonogram.Interfejsy.IHarmonogramZadanie)Activator.CreateInstance(typZadania);
-      return zadanie;
+      return (Harmonogram.Interfejsy.IHarmonogramZadanie)Activator.CreateInstance(typZadania);
     }
 
     /// <summary>

@@ -23,25 +23,25 @@ namespace Dravodor.Harmonogram.Wspolne.Klasy
 
     public string ObjectToXml(object obj)
     {
-      XmlSerializer xsSubmit = new XmlSerializer(obj.GetType());
+      XmlSerializer serializer = new XmlSerializer(obj.GetType());
       var settings = new XmlWriterSettings();
       // The output has no XML declaration and is indented with two spaces.
       settings.OmitXmlDeclaration = true;
       settings.Indent = true;
       settings.IndentChars = "  ";
 
-      using (var sww = new StringWriter())
+      using (var stringWriter = new StringWriter())
       {
-        using (XmlWriter writer = XmlWriter.Create(sww, settings))
+        using (XmlWriter writer = XmlWriter.Create(stringWriter, settings))
         {
           var ns = new XmlSerializerNamespaces();
           // An empty prefix mapping stops the output from getting the xsi and xsd namespace
           // declarations.
           ns.Add("", "");
-          xsSubmit.Serialize(writer, obj, ns);
+          serializer.Serialize(writer, obj, ns);
         }
 
-        return sww.ToString(); // Your XML
+        return stringWriter.ToString();
       }
     }
   }
