@@ -31,10 +31,10 @@ namespace Dravodor.eArchiwum.Harmonogram.ZadaniePocztaPobierz.Model.Metody
 
             try
             {
-                /* Pobranie nazwy ass */
-                string NazwaAli = UzytkiWspolne.WersjaAssembly(Assembly.GetExecutingAssembly());
+                /* Pobranie nazwy i wersji assembly */
+                string wersja = UzytkiWspolne.WersjaAssembly(Assembly.GetExecutingAssembly());
 
-                _LogPlik.WystartujLog(NazwaAli);
+                _LogPlik.WystartujLog(wersja);
 
                 try
                 {
@@ -213,7 +213,7 @@ namespace Dravodor.eArchiwum.Harmonogram.ZadaniePocztaPobierz.Model.Metody
                         // Only the first sender address is stored; with no sender the name and
                         // address are null.
                         _dal.POCZTA_DODAJ(null, emailWiadomosc.AdresOd.FirstOrDefault()?.Nazwa, emailWiadomosc.AdresOd.FirstOrDefault()?.Adres, emailWiadomosc.Temat, emailWiadomosc.Naglowek_Do,
-                            emailWiadomosc.Naglowek_DW, emailWiadomosc.DataWiadomosci, emailWiadomosc.MessageID, emailWiadomosc.TrescTekst, emailWiadomosc.TrescHtml, (decimal)emailWiadomosc.Priorytet,
+                            emailWiadomosc.Naglowek_DW, emailWiadomosc.DataWiadomosci, emailWiadomosc.MessageID, emailWiadomosc.TrescTekst, emailWiadomosc.TrescHtml, emailWiadomosc.Priorytet,
                             ((EmailZapisywacz_Automat)zapisywacz).IdSkrzynkiEmail, idDaneBin, _Konfig.IdUzytkownika, ref poczta_id, tran);
 
                         /* Zapisanie adresatów */
