@@ -10,11 +10,10 @@ namespace Dravodor.eArchiwum.Harmonogram.ZadanieImportPlikowZKodemKreskowym
     {
         protected override async Task WykonajInternal()
         {
-        // A new import object is built per run, so it picks up the context filled in by the base
-        // class just before.
-        var s=new Model.Metody.ImportPlikowZKodemKreskowym(_kontekstAplikacji);
-        
-        s.Wykonaj();
+            // A new import object is built per run, so it picks up the context filled in by the base
+            // class just before.
+            var metoda = new Model.Metody.ImportPlikowZKodemKreskowym(_kontekstAplikacji);
+            metoda.Wykonaj();
 
             // Wykonaj runs synchronously; the zero delay only gives this async override an await
             // to satisfy the compiler.
