@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace Dravodor.eArchiwum.Harmonogram.ZadanieKSeF
 {
 	/// <summary>
-	/// Klasa obsługująca wykonywanie zadania uruchamiającego  <para/>
+	/// metoda obsługująca wykonywanie zadania uruchamiającego  <para/>
 	/// 
 	/// </summary>
 	public class ZadanieKSeFPobierz : ZadanieWzor
@@ -16,8 +16,8 @@ namespace Dravodor.eArchiwum.Harmonogram.ZadanieKSeF
 		/// </summary>
 		protected override async Task WykonajInternal()
 		{
-			var Klasa = new Ksef_Pobierz(_kontekstAplikacji);
-			Klasa.Wykonaj();
+			var metoda = new Ksef_Pobierz(_kontekstAplikacji);
+			metoda.Wykonaj();
 
 			// Completes at once and exists to satisfy the async signature.
 			await Task.Delay(0).ConfigureAwait(false);

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace Dravodor.eArchiwum.Harmonogram.ZadanieKSeF
 {
 	/// <summary>
-	/// Klasa obsługująca wykonywanie zadania uruchamiającego  <para/>
+	/// metoda obsługująca wykonywanie zadania uruchamiającego  <para/>
 	/// 
 	/// </summary>
 	public class ZadanieKSeFSprawdzStatusFaktur : ZadanieWzor
@@ -16,8 +16,8 @@ namespace Dravodor.eArchiwum.Harmonogram.ZadanieKSeF
 		/// </summary>
 		protected override async Task WykonajInternal()
 		{
-			var Klasa = new Ksef_SprawdzStatusSesji(_kontekstAplikacji);
-			Klasa.Wykonaj();
+			var metoda = new Ksef_SprawdzStatusSesji(_kontekstAplikacji);
+			metoda.Wykonaj();
 
 			await Task.Delay(0).ConfigureAwait(false);
 		}

@@ -27,7 +27,7 @@ namespace Dravodor.eArchiwum.Harmonogram.ZadanieKSeF.Klasy
 				_kontekstAplikacji.LogujZadanie = loguj;
 				Loguj($"ROZPOCZĘTO {GetType().Name}");
 
-				var UtilsKonfig = new UzytkiKonfig();
+				var uzytkiKonfig = new UzytkiKonfig();
 
 				_kontekstAplikacji.Konfig = new Konfig();
 				_kontekstAplikacji.Konfig.SciezkaAssembly = UzytkiWspolne.SciezkaAssembly(Assembly.GetExecutingAssembly());
@@ -35,21 +35,21 @@ namespace Dravodor.eArchiwum.Harmonogram.ZadanieKSeF.Klasy
 				// The order is connection parameters, then job parameters, then the config file,
 				// then validation, so later sources can add to or override earlier ones before the
 				// check.
-				UtilsKonfig.WczytajParametryPolaczeniaDoKonfigu(_kontekstAplikacji.Konfig, parametryPolaczenia);
-				UtilsKonfig.WczytajParametryZadaniaDoKonfigu(_kontekstAplikacji.Konfig, parametryZadania);
-				UtilsKonfig.WczytajKonfigZPlikuKonfig(_kontekstAplikacji.Konfig, Assembly.GetExecutingAssembly());
-				UtilsKonfig.SprawdzKonfig(_kontekstAplikacji.Konfig);
+				uzytkiKonfig.WczytajParametryPolaczeniaDoKonfigu(_kontekstAplikacji.Konfig, parametryPolaczenia);
+				uzytkiKonfig.WczytajParametryZadaniaDoKonfigu(_kontekstAplikacji.Konfig, parametryZadania);
+				uzytkiKonfig.WczytajKonfigZPlikuKonfig(_kontekstAplikacji.Konfig, Assembly.GetExecutingAssembly());
+				uzytkiKonfig.SprawdzKonfig(_kontekstAplikacji.Konfig);
 
 				// The file log name drops a leading "Zadanie", e.g. ZadanieKSeFWyslij gives
 				// KSeFWyslij.
 				_kontekstAplikacji.LogPlik = new LogPlik(WytnijSlowoZadanie(GetType().Name), _kontekstAplikacji);
 
-				var ProcesUruchamiania = new DAL.ProcesUruchamiania(_kontekstAplikacji);
+				var dalProcesUruchamiania = new DAL.ProcesUruchamiania(_kontekstAplikacji);
 				// The user id must be resolved before LogBaza and the DAL connections are created,
 				// since UtworzConn uses it.
-				_kontekstAplikacji.Konfig.IdUzytkownika = ProcesUruchamiania.ZwrocIdUzytkownika(new DAL(_kontekstAplikacji).UtworzConn(), _kontekstAplikacji.Konfig.LoginZadania);
-				_kontekstAplikacji.Konfig.SeparatorList = ProcesUruchamiania.Konfig(StaleWspolne.Konfig.SeparatorList);
-				_kontekstAplikacji.Konfig.NieokreslonyFormatPliku = ProcesUruchamiania.Konfig(StaleWspolne.Konfig.NieokreslonyFormatPliku);
+				_kontekstAplikacji.Konfig.IdUzytkownika = dalProcesUruchamiania.ZwrocIdUzytkownika(new DAL(_kontekstAplikacji).UtworzConn(), _kontekstAplikacji.Konfig.LoginZadania);
+				_kontekstAplikacji.Konfig.SeparatorList = dalProcesUruchamiania.Konfig(StaleWspolne.Konfig.SeparatorList);
+				_kontekstAplikacji.Konfig.NieokreslonyFormatPliku = dalProcesUruchamiania.Konfig(StaleWspolne.Konfig.NieokreslonyFormatPliku);
 				_kontekstAplikacji.LogBaza = new LogBaza(_kontekstAplikacji);
 
 				await WykonajInternal().ConfigureAwait(false);
@@ -77,13 +77,13 @@ namespace Dravodor.eArchiwum.Harmonogram.ZadanieKSeF.Klasy
 		/// </summary>
 		string WytnijSlowoZadanie(string tekst)
 		{
-			var s = "Zadanie";
+			var slowoZadanie = "Zadanie";
 
 			if (tekst.ExtIsNullOrWhitespace())
 				return tekst;
 
-			if (tekst.StartsWith(s))
-				return tekst.Substring(s.Length);
+			if (tekst.StartsWith(slowoZadanie))
+				return tekst.Substring(slowoZadanie.Length);
 
 			return tekst;
 		}

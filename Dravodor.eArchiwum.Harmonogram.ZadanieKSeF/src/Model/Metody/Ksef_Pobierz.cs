@@ -22,10 +22,10 @@ namespace Dravodor.eArchiwum.Harmonogram.ZadanieKSeF.Model.Metody
 			var metoda = Stale.Metody.Ksef_Pobierz;
 			try
 			{
-				var WersjaAssembly = Zadania.Wspolne.UzytkiWspolne.WersjaAssembly(System.Reflection.Assembly.GetExecutingAssembly());
+				var wersja = Zadania.Wspolne.UzytkiWspolne.WersjaAssembly(System.Reflection.Assembly.GetExecutingAssembly());
 				// The file log has to be started before anything writes to it, including the error
 				// handlers below.
-				_LogPlik.WystartujLog(GetType().Name, WersjaAssembly);
+				_LogPlik.WystartujLog(GetType().Name, wersja);
 
 				try
 				{

@@ -23,10 +23,10 @@ namespace Dravodor.eArchiwum.Harmonogram.ZadanieKSeF.Model.Metody
 			var metoda = Stale.Metody.Ksef_SprawdzStatusSesji;
 			try
 			{
-				var WersjaAssembly = Zadania.Wspolne.UzytkiWspolne.WersjaAssembly(System.Reflection.Assembly.GetExecutingAssembly());
+				var wersja = Zadania.Wspolne.UzytkiWspolne.WersjaAssembly(System.Reflection.Assembly.GetExecutingAssembly());
 				// The file log is started first so that every later error path has somewhere to
 				// write.
-				_LogPlik.WystartujLog(GetType().Name, WersjaAssembly);
+				_LogPlik.WystartujLog(GetType().Name, wersja);
 
 				try
 				{

@@ -22,10 +22,10 @@ namespace Dravodor.eArchiwum.Harmonogram.ZadanieKSeF.Model.Metody
 			var metoda = Stale.Metody.Ksef_Wyslij;
 			try
 			{
-				var WersjaAssembly = Zadania.Wspolne.UzytkiWspolne.WersjaAssembly(System.Reflection.Assembly.GetExecutingAssembly());
+				var wersja = Zadania.Wspolne.UzytkiWspolne.WersjaAssembly(System.Reflection.Assembly.GetExecutingAssembly());
 				// Starting the file log comes before the inner try, so the errors that try catches
 				// can be written.
-				_LogPlik.WystartujLog(GetType().Name, WersjaAssembly);
+				_LogPlik.WystartujLog(GetType().Name, wersja);
 
 				try
 				{

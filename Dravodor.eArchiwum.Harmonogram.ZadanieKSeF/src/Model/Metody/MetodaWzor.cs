@@ -42,8 +42,7 @@ namespace Dravodor.eArchiwum.Harmonogram.ZadanieKSeF.Model.Metody
 		protected void Loguj_MetodaDoPrzekazania(string s)
 		{
 			// The thread id lets lines from concurrent async work be told apart in one file.
-			var w = $"({Thread.CurrentThread.ManagedThreadId}) {s}";
-			_LogPlik.Loguj(w);
+			_LogPlik.Loguj($"({Thread.CurrentThread.ManagedThreadId}) {s}");
 		}
 	}
 }
