@@ -1,5 +1,0 @@
-using MailKit;
-
-namespace Dravodor.ObslugaEmail.Klasy
-{
-}
